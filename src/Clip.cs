@@ -43,10 +43,10 @@ namespace ALBELOR.VoiceRecorder
                 return;
             var clip = this.Clips[idx];
             var offset = (int)( position - clip.Start );
-            // The second piece starts offset samples into the same buffer region, e.g. a
+            // The second piece starts offset samples further into the same buffer region, e.g. a
             // 100-sample clip split at 30 leaves lengths 30 and 70.
             this.Clips.Insert(idx + 1, new(){ Start=position, Length=(int)(clip.End-position), End=clip.End,
-                Buffer=clip.Buffer, Offset=offset });
+                Buffer=clip.Buffer, Offset=clip.Offset + offset });
             clip.Length = offset;
             clip.End = position;
         }

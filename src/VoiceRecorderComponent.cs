@@ -236,9 +236,9 @@ function(container) {{
                         Start = data.samplePosition
                     }, InsertMode );
 
-                    // Converts total samples to seconds, for example 96000 samples at 48000 Hz
-                    // gives a play length of 2.
-                    PlayLength = (decimal)( Project.TotalLength / sampleRate );
+                    // Converts total samples to seconds, for example 72000 samples at 48000 Hz
+                    // gives a play length of 1.5.
+                    PlayLength = (decimal)Project.TotalLength / sampleRate;
                     // Moves the cursor to the end of the new clip, so the next recording follows
                     // it.
                     Project.SamplePosition = clip.End;
