@@ -113,7 +113,7 @@ namespace ALBELOR.VoiceRecorder
                     {
                         this.HandleSwitchByte(hidBytes[8],
                             0,
-                            1,
+                            2,
                             0,
                             64,
                             8,

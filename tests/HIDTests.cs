@@ -23,7 +23,8 @@ namespace ALBELOR.VoiceRecorder.Tests
             Assert.Equal( States.None, Decode( Vendor.Alfadata, 0, 0, 0, 0, 9, 0 ) );
             Assert.Equal( States.Rewind | States.SwitchMode, Decode( Vendor.Philips, 5, 0, 0 ) );
             Assert.Equal( States.PlayPause | States.Record, Decode( Vendor.Philips, 16 | 32 ) );
-            Assert.Equal( States.SwitchMode | States.Record | States.InfoKey, Decode( Vendor.Philips, 128, 0, 0, 0, 0, 0, 0, 0, 1 | 128 ) );
+            Assert.Equal( States.SwitchMode | States.InfoKey, Decode( Vendor.Philips, 128, 0, 0, 0, 0, 0, 0, 0, 2 | 128 ) );
+            Assert.Equal( States.Record, Decode( Vendor.Philips, 128, 0, 0, 0, 0, 0, 0, 0, 1 ) );
             Assert.Equal( States.Forward, Decode( Vendor.Infinity, 4, 0 ) );
             // a known vendor's report of another length changes nothing
             Assert.Equal( States.None, Decode( Vendor.Infinity, 4, 0, 0 ) );
