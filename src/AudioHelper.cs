@@ -29,9 +29,7 @@ namespace ALBELOR.VoiceRecorder
             // Null or zero samples produce a null result rather than an empty container, so
             // callers must handle null.
             if (samples == null) return null;
-            var size = sampleCount;
-
-            if (size == 0) return null;
+            if (sampleCount == 0) return null;
             var start = DateTime.UtcNow;
             using (var ms = new AVMemoryStream())
             {
@@ -68,12 +66,12 @@ namespace ALBELOR.VoiceRecorder
                         switch (format)
                         {
                             case AVSampleFormat.AV_SAMPLE_FMT_S16:
-                                encoder.AppendAudioSamples((short*)samples, size);
+                                encoder.AppendAudioSamples((short*)samples, sampleCount);
                                 break;
                             case AVSampleFormat.AV_SAMPLE_FMT_FLTP:
                                 // Mono planar data has a single plane, so the address of the one
                                 // pointer serves as a one-entry plane array.
-                                encoder.AppendAudioSamplesPlanar((float**)&samples, size);
+                                encoder.AppendAudioSamplesPlanar((float**)&samples, sampleCount);
                                 break;
                             default:
                                 throw new Exception("unsupported format " + format.ToString());
@@ -85,7 +83,7 @@ namespace ALBELOR.VoiceRecorder
                     var time = DateTime.UtcNow - start;
                     // The ratio uses the sample count, not input bytes, and guards an empty output
                     // against division by zero.
-                    Trace.WriteLine($"CompressAAC {size}->{outLength} {time.TotalMilliseconds}ms ratio:{(double)size / (double)(outLength == 0 ? 1 : outLength)}");
+                    Trace.WriteLine($"CompressAAC {sampleCount}->{outLength} {time.TotalMilliseconds}ms ratio:{(double)sampleCount / (outLength == 0 ? 1 : outLength)}");
                     return resultBytes;
                 }
             }
