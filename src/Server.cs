@@ -18,7 +18,7 @@ namespace ALBELOR.VoiceRecorder
         /// <summary>
         /// Recorders are held weakly, so a lookup can return null once a recorder is collected.
         /// </summary>
-        static WeakRefCache<VoiceRecorderComponent> Recorders = new(default(TimeSpan));
+        static WeakRefCache<VoiceRecorderComponent> Recorders = new();
 
         internal static void AddRecorder( string id, VoiceRecorderComponent recorder )
         {
@@ -52,7 +52,6 @@ namespace ALBELOR.VoiceRecorder
             }
 
             var method = request.Method?.ToLower();
-            _ = request.RootPath;
             var fileName = request.FileName;
 
             // The file name without extension is the recorder id, e.g. "abc.mp4" addresses
