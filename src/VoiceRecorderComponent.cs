@@ -26,7 +26,7 @@ namespace ALBELOR.VoiceRecorder
 
         private string UniqueId;
 
-        static readonly JavaScriptDateTimeConverter JSSerializerOptions = new JavaScriptDateTimeConverter();
+        static readonly JavaScriptDateTimeConverter JSDateTimeConverter = new JavaScriptDateTimeConverter();
 
         public bool AutoRecord = false;
         public bool InsertMode = true;
@@ -163,7 +163,7 @@ function(container) {{
         }
 
         private static string SerializeDataToJS( object data )
-            => data == null ? string.Empty : JsonConvert.SerializeObject( data, JSSerializerOptions );
+            => data == null ? string.Empty : JsonConvert.SerializeObject( data, JSDateTimeConverter );
 
         public void Seek( decimal position )
             => CallMethod( nameof( Seek ), new { position } );
